@@ -98,8 +98,14 @@ namespace ZenvaVex.Database
             try
             {
                 // Opens a connection that stays open until gfnc_blnEndTransaction closes it.
-                // Calling this again before ending the previous transaction replaces the fields
-                // and leaves the earlier connection open.
+                // Calling this again before ending the previous transaction rolls back what it had
+                // not committed and closes the earlier connection.
+                if (m_objTra != null)
+                {
+                    m_objTra.Dispose();
+                    m_objCon.Close();
+                }
+
                 m_objCon = new SQLiteConnection(m_strConnectString);
                 try
                 {
@@ -121,6 +127,11 @@ namespace ZenvaVex.Database
                     catch (Exception ex)
                     {
                         msub_ShowMessage(ex);
+                    }
+
+                    if (!Result)
+                    {
+                        m_objCon.Close();
                     }
                 }
                 catch (Exception ex)
@@ -168,25 +179,33 @@ namespace ZenvaVex.Database
         /// <summary>
         /// Pass true to commit and false to roll back. Only a commit returns true. Unlike the other
         /// methods, this one does not catch exceptions, so a failed commit or a missing transaction
-        /// throws to the caller.
+        /// throws to the caller; the connection is closed either way.
         /// </summary>
         public bool gfnc_blnEndTransaction(bool blnSuccess)
         {
             bool Result = default;
-            if (blnSuccess)
+            try
             {
-                m_objTra.Commit();
-                Result = true;
+                if (blnSuccess)
+                {
+                    m_objTra.Commit();
+                    Result = true;
+                }
+                else
+                {
+                    m_objTra.Rollback();
+                }
             }
-            else
+            finally
             {
-                m_objTra.Rollback();
+                // Disposing rolls back a transaction that a failed commit left pending.
+                m_objTra.Dispose();
+                // The command's connection and m_objCon are the same object, so the second Close
+                // has no further effect.
+                m_objCmd.Connection.Close();
+                m_objCon.Close();
             }
 
-            // The command's connection and m_objCon are the same object, so the second Close has
-            // no further effect.
-            m_objCmd.Connection.Close();
-            m_objCon.Close();
             return Result;
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Data.SQLite;
 using System.Text;
 using Xunit;
 
@@ -82,6 +83,47 @@ namespace ZenvaVex.Database.Tests
         }
 
         [Fact]
+        public void BeginLeavesNoEarlierOrFailedConnectionOpen()
+        {
+            long lngOpen = mfnc_lngOpenConnections();
+            File.WriteAllText(m_strFNM, new string('x', 1024));
+            Assert.False(new conSQLite(m_strFNM).gfnc_blnBeginTransaction());
+            Assert.Equal(lngOpen, mfnc_lngOpenConnections());
+            File.Delete(m_strFNM);
+            var objDB = mfnc_objCreate();
+            Assert.True(objDB.gfnc_blnBeginTransaction());
+            Assert.True(objDB.gfnc_blnExecute("INSERT INTO tblItem VALUES (1, 'one')"));
+            Assert.True(objDB.gfnc_blnBeginTransaction());
+            Assert.True(objDB.gfnc_blnExecute("INSERT INTO tblItem VALUES (2, 'two')"));
+            Assert.True(objDB.gfnc_blnEndTransaction(true));
+            Assert.Equal("two", objDB.gfnc_getDataTable("SELECT strName FROM tblItem").Rows[0][0]);
+            Assert.Equal(lngOpen, mfnc_lngOpenConnections());
+        }
+
+        [Fact]
+        public void FailedCommitClosesTheConnection()
+        {
+            var objDB = mfnc_objCreate();
+            objDB.gfnc_blnTransaction("INSERT INTO tblItem VALUES (1, 'one')");
+            long lngOpen = mfnc_lngOpenConnections();
+            Assert.True(objDB.gfnc_blnBeginTransaction());
+            Assert.True(objDB.gfnc_blnExecute("INSERT INTO tblItem VALUES (2, 'two')"));
+            using (var objReader = new SQLiteConnection("Data Source=" + m_strFNM))
+            {
+                objReader.Open();
+                using (var objCmd = new SQLiteCommand("SELECT * FROM tblItem", objReader))
+                using (var objRows = objCmd.ExecuteReader())
+                {
+                    objRows.Read();
+                    Assert.ThrowsAny<Exception>(() => objDB.gfnc_blnEndTransaction(true));
+                }
+            }
+
+            Assert.Equal(lngOpen, mfnc_lngOpenConnections());
+            Assert.True(objDB.gfnc_blnTransaction("INSERT INTO tblItem VALUES (3, 'three')"));
+        }
+
+        [Fact]
         public void PasswordEncryptsTheFile()
         {
             var objDB = new conSQLite(m_strFNM, "secret");
@@ -102,6 +144,11 @@ namespace ZenvaVex.Database.Tests
             Assert.True(objDB.gfnc_blnTransaction("INSERT INTO tblItem VALUES (1, 'one')"));
             Assert.Equal("SQLite format 3", mfnc_strHeader());
             Assert.Single(new conSQLite(m_strFNM).gfnc_getDataTable("SELECT * FROM tblItem").Rows);
+        }
+
+        private static long mfnc_lngOpenConnections()
+        {
+            return SQLiteConnection.OpenCount - SQLiteConnection.CloseCount;
         }
 
         private string mfnc_strHeader()
