@@ -94,7 +94,7 @@ namespace ZenvaVex.Database
 
         public bool gfnc_blnBeginTransaction()
         {
-            bool Result = false;
+            bool blnResult = false;
             try
             {
                 // Opens a connection that stays open until gfnc_blnEndTransaction closes it.
@@ -117,7 +117,7 @@ namespace ZenvaVex.Database
                         {
                             m_objCmd = new SQLiteCommand("", m_objCon);
                             m_objCmd.Transaction = m_objTra;
-                            Result = true;
+                            blnResult = true;
                         }
                         catch (Exception ex)
                         {
@@ -129,7 +129,7 @@ namespace ZenvaVex.Database
                         msub_ShowMessage(ex);
                     }
 
-                    if (!Result)
+                    if (!blnResult)
                     {
                         m_objCon.Close();
                     }
@@ -144,7 +144,7 @@ namespace ZenvaVex.Database
                 msub_ShowMessage(ex);
             }
 
-            return Result;
+            return blnResult;
         }
 
         /// <summary>
@@ -154,7 +154,7 @@ namespace ZenvaVex.Database
         /// </summary>
         public bool gfnc_blnExecute(string strSQL)
         {
-            bool blnSuccess = default;
+            bool blnSuccess = false;
             try
             {
                 m_objCmd.CommandText = strSQL;
@@ -183,13 +183,13 @@ namespace ZenvaVex.Database
         /// </summary>
         public bool gfnc_blnEndTransaction(bool blnSuccess)
         {
-            bool Result = default;
+            bool blnResult = false;
             try
             {
                 if (blnSuccess)
                 {
                     m_objTra.Commit();
-                    Result = true;
+                    blnResult = true;
                 }
                 else
                 {
@@ -206,7 +206,7 @@ namespace ZenvaVex.Database
                 m_objCon.Close();
             }
 
-            return Result;
+            return blnResult;
         }
 
         /// <summary>
