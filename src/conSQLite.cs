@@ -160,7 +160,7 @@ namespace ZenvaVex.Database
                 m_objCmd.CommandText = strSQL;
                 try
                 {
-                    int intRow = m_objCmd.ExecuteNonQuery();
+                    m_objCmd.ExecuteNonQuery();
                     blnSuccess = true;
                 }
                 catch (Exception ex)
@@ -233,7 +233,7 @@ namespace ZenvaVex.Database
                                 objSQLComm.CommandText = strSQL;
                                 try
                                 {
-                                    int intRow = objSQLComm.ExecuteNonQuery();
+                                    objSQLComm.ExecuteNonQuery();
                                     objTran.Commit();
                                     blnResult = true;
                                 }
@@ -286,7 +286,7 @@ namespace ZenvaVex.Database
         {
             if (m_blnShowError)
             {
-                Interaction.MsgBox(ex.Message.ToString(), MsgBoxStyle.Critical, mcst_strMessageTitle);
+                Interaction.MsgBox(ex.Message, MsgBoxStyle.Critical, mcst_strMessageTitle);
             }
         }
 
